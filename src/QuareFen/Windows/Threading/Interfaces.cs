@@ -1,0 +1,27 @@
+using System;
+using System.Collections.Generic;
+
+namespace QuareFen.Windows.Threading
+{
+    public interface ICrossProcessDataReceiver
+    {
+        event EventHandler<Message> MessageReceived;
+    }
+
+    public interface ICrossProcessDataSender
+    {
+        void Send(long data, bool broadcastToSelf = false);
+    }
+
+    /// <summary>
+    /// The Id of CurrentProcessRegistration selects which shared entry flag changes apply to.
+    /// </summary>
+    public interface IProcessRegistry
+    {
+        ProcessRegistration CurrentProcessRegistration { get; }
+
+        IEnumerable<ProcessRegistration> GetProcesses();
+        void SetCurrentProcessFlags(ulong flags);
+        void ClearCurrentProcessFlags(ulong flags);
+    }
+}
