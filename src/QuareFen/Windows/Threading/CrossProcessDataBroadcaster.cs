@@ -418,7 +418,7 @@ namespace QuareFen.Windows.Threading
         public void Trigger()
         {
             CheckDisposed();
-            sharedEventWaitHandle?.Trigger(setOnlyCurrentProcess: false);
+            sharedEventWaitHandle?.Trigger(suppressSelfHandler: false);
         }
 
         private void RaiseSignaledEvent()

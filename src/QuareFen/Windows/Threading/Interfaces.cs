@@ -3,16 +3,6 @@ using System.Collections.Generic;
 
 namespace QuareFen.Windows.Threading
 {
-    public interface ICrossProcessDataReceiver
-    {
-        event EventHandler<Message> MessageReceived;
-    }
-
-    public interface ICrossProcessDataSender
-    {
-        void Send(long data, bool broadcastToSelf = false);
-    }
-
     /// <summary>
     /// The Id of CurrentProcessRegistration selects which shared entry flag changes apply to.
     /// </summary>
