@@ -47,12 +47,13 @@ namespace QuareFen.Windows.Threading.Tests
         }
 
         [Fact]
-        public void ThrowingHandlerIsLoggedAndTheNextMessageArrives()
+        public void ThrowingHandlerOrSendIsLoggedAndTheNextMessageArrives()
         {
-            const string name = nameof(ThrowingHandlerIsLoggedAndTheNextMessageArrives);
+            const string name = nameof(ThrowingHandlerOrSendIsLoggedAndTheNextMessageArrives);
             using var firstRegistry = new ProcessRegistry(name, 1);
             using var secondRegistry = new ProcessRegistry(name, 2);
-            using var first = new CrossProcessDataBroadcaster(name, logger, firstRegistry);
+            var failingRegistry = new FailingOnceRegistry(firstRegistry);
+            using var first = new CrossProcessDataBroadcaster(name, logger, failingRegistry);
             using var second = new CrossProcessDataBroadcaster(name, logger, secondRegistry);
             var failure = new InvalidOperationException();
             var received = new BlockingCollection<Message>();
@@ -66,11 +67,14 @@ namespace QuareFen.Windows.Threading.Tests
             };
             Wait.UntilListening(firstRegistry, 2);
 
+            failingRegistry.FailNext = true;
+            first.Send(0);
             first.Send(1);
             first.Send(2);
 
             Assert.Equal(2, Wait.Take(received).Data);
             Assert.Contains(failure, logger.Errors);
+            Assert.Contains(failingRegistry.Failure, logger.Errors);
         }
 
         [Fact]

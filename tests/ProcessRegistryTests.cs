@@ -31,6 +31,7 @@ namespace QuareFen.Windows.Threading.Tests
             using var first = new ProcessRegistry(nameof(RegistrationBeyondCapacityThrows), 1, capacity: 1);
 
             Assert.Throws<InvalidOperationException>(() => new ProcessRegistry(nameof(RegistrationBeyondCapacityThrows), 2, capacity: 1));
+            Assert.Throws<ArgumentOutOfRangeException>(() => new ProcessRegistry(nameof(RegistrationBeyondCapacityThrows) + "Negative", 1, capacity: -1));
         }
 
         [Fact]
@@ -42,6 +43,7 @@ namespace QuareFen.Windows.Threading.Tests
 
             first.SetCurrentProcessFlags(6);
             Wait.Until(() => FirstFlagsSeenBySecond() == 6);
+            Assert.Equal(6UL, first.CurrentProcessRegistration.Flags);
 
             first.ClearCurrentProcessFlags(2);
             Wait.Until(() => FirstFlagsSeenBySecond() == 4);

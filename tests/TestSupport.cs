@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Concurrent;
+using System.Collections.Generic;
 using System.Diagnostics;
 using System.Linq;
 using System.Threading;
@@ -19,6 +20,34 @@ namespace QuareFen.Windows.Threading.Tests
         public void LogWarn(string message) => Warnings.Enqueue(message);
         public void LogError(string message) { }
         public void LogError(string message, Exception exception) => Errors.Enqueue(exception);
+    }
+
+    /// <summary>
+    /// Hands every call on to a real registry, but GetProcesses throws once after FailNext is set.
+    /// </summary>
+    internal sealed class FailingOnceRegistry : IProcessRegistry
+    {
+        private readonly IProcessRegistry registry;
+
+        public FailingOnceRegistry(IProcessRegistry registry) => this.registry = registry;
+
+        public volatile bool FailNext;
+        public Exception Failure { get; } = new InvalidOperationException("registry failure");
+
+        public ProcessRegistration CurrentProcessRegistration => registry.CurrentProcessRegistration;
+
+        public IEnumerable<ProcessRegistration> GetProcesses()
+        {
+            if (FailNext)
+            {
+                FailNext = false;
+                throw Failure;
+            }
+            return registry.GetProcesses();
+        }
+
+        public void SetCurrentProcessFlags(ulong flags) => registry.SetCurrentProcessFlags(flags);
+        public void ClearCurrentProcessFlags(ulong flags) => registry.ClearCurrentProcessFlags(flags);
     }
 
     internal static class Wait

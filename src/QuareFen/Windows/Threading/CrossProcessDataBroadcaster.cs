@@ -211,9 +211,16 @@ namespace QuareFen.Windows.Threading
                 while (await actionQueue.OutputAvailableAsync(cancellationToken))
                 {
                     System.Action action = await actionQueue.ReceiveAsync();
-                    // Null-conditional so that a null action in the queue is skipped instead of
-                    // stopping the loop.
-                    action?.Invoke();
+                    try
+                    {
+                        // Null-conditional so that a null action in the queue is skipped instead of
+                        // stopping the loop; an exception is logged so one failed send cannot end it.
+                        action?.Invoke();
+                    }
+                    catch (System.Exception e)
+                    {
+                        logger.LogError("Error occurred while executing a queued action.", e);
+                    }
                 }
             }
             catch (System.OperationCanceledException)
@@ -423,7 +430,8 @@ namespace QuareFen.Windows.Threading
 
         private void RaiseSignaledEvent()
         {
-            CheckDisposed();
+            // Dispose may run after the callback's check; this thread-pool thread must not throw.
+            if (disposedValue) return;
             Signaled?.Invoke(this, System.EventArgs.Empty);
         }
 

@@ -163,7 +163,7 @@ namespace QuareFen.Windows.Threading
                         {
                             isRegistryModified = TryChangeRegistrationFlags(processRegistration, flagAction, out var changedProcessRegistration);
                             if (isRegistryModified)
-                                processRegistrations[index] = changedProcessRegistration;
+                                processRegistrations[index] = currentProcessRegistration = changedProcessRegistration;
                         }
                     }
 
@@ -257,8 +257,9 @@ namespace QuareFen.Windows.Threading
                 if (hasMutexBeenAcquired)
                 {
                     var processRegistrations = new ProcessRegistrationContainer(ReadProcessRegistrations());
+                    var registrationCount = processRegistrations.Count;
 
-                    for (var i = 0; i < processRegistrations.Count; i++)
+                    for (var i = 0; i < registrationCount; i++)
                     {
                         var processRegistration = processRegistrations[i];
                         var isLocalRegistration = processRegistration == localRegistration;
@@ -431,7 +432,7 @@ namespace QuareFen.Windows.Threading
 
         /// <summary>
         /// Removes the own entry by Id, closes the own event and then unmaps the memory, all under
-        /// the mutex. Nothing happens if the lock cannot be taken.
+        /// the mutex. Nothing happens if the lock cannot be taken or the memory was never mapped.
         /// </summary>
         private void UnregisterSelf()
         {
@@ -441,7 +442,7 @@ namespace QuareFen.Windows.Threading
 
             try
             {
-                if (hasAcquiredMutex)
+                if (hasAcquiredMutex && registrationsMemory != null)
                 {
                     var registrations = ReadProcessRegistrations().ToList();
 
