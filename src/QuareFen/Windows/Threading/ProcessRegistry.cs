@@ -410,11 +410,11 @@ namespace QuareFen.Windows.Threading
             try
             {
                 processWaitHandle = new EventWaitHandle(false, EventResetMode.AutoReset,
-                    GenerateRegistrationWaitHandleName(this.Name, registrationId), out var doesAlreadyExist);
+                    GenerateRegistrationWaitHandleName(this.Name, registrationId), out var createdNew);
 
                 if (!isLocalRegistration)
                 {
-                    if (doesAlreadyExist)
+                    if (createdNew)
                     {
                         processWaitHandle.Dispose();
                         processWaitHandle = null;

@@ -53,7 +53,7 @@ namespace QuareFen.Windows.Threading
                 {
                     return
                                     new EventWaitHandle(false, EventResetMode.AutoReset,
-                                        GenerateWaitHandleName(Name, currentProcessRegistration.Id), out var doesAlreadyExist);
+                                        GenerateWaitHandleName(Name, currentProcessRegistration.Id), out var createdNew);
                 }
                 else
                 {
@@ -218,9 +218,9 @@ namespace QuareFen.Windows.Threading
             try
             {
                 processWaitHandle = new EventWaitHandle(false, EventResetMode.AutoReset,
-                    GenerateWaitHandleName(Name, processRegistration.Id), out var doesAlreadyExist);
+                    GenerateWaitHandleName(Name, processRegistration.Id), out var createdNew);
 
-                if (doesAlreadyExist)
+                if (createdNew)
                 {
                     processWaitHandle.Dispose();
                     processWaitHandle = null;
