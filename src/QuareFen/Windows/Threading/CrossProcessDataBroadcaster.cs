@@ -123,11 +123,11 @@ namespace QuareFen.Windows.Threading
             }
         }
 
-        private void PrepareAndSendMessage(long currentProcessId, ProcessRegistration processRegistration, Message message)
+        private void PrepareAndSendMessage(long otherProcessId, ProcessRegistration processRegistration, Message message)
         {
-            ClientInfo clientInfo = GetOrCreateClientInfo(currentProcessId);
+            ClientInfo clientInfo = GetOrCreateClientInfo(otherProcessId);
 
-            InitializeMessageChannelIfNecessary(clientInfo, currentProcessId, processRegistration);
+            InitializeMessageChannelIfNecessary(clientInfo, otherProcessId, processRegistration);
             // Stays null while the target is not ready or after the channel is faulted; the
             // message to that process is then dropped.
             if (clientInfo.MessageChannel != null)
@@ -136,33 +136,33 @@ namespace QuareFen.Windows.Threading
             }
         }
 
-        private void DisposeAndRemoveClientInfo(long currentProcessId)
+        private void DisposeAndRemoveClientInfo(long otherProcessId)
         {
-            if (clients.TryGetValue(currentProcessId, out ClientInfo clientInfo))
+            if (clients.TryGetValue(otherProcessId, out ClientInfo clientInfo))
             {
                 clientInfo.MessageChannel?.Dispose();
-                clients.Remove(currentProcessId);
+                clients.Remove(otherProcessId);
             }
         }
 
-        private ClientInfo GetOrCreateClientInfo(long currentProcessId)
+        private ClientInfo GetOrCreateClientInfo(long otherProcessId)
         {
-            if (!clients.TryGetValue(currentProcessId, out ClientInfo clientInfo))
+            if (!clients.TryGetValue(otherProcessId, out ClientInfo clientInfo))
             {
                 clientInfo = new ClientInfo();
-                clients.Add(currentProcessId, clientInfo);
+                clients.Add(otherProcessId, clientInfo);
             }
             return clientInfo;
         }
 
-        private void InitializeMessageChannelIfNecessary(ClientInfo clientInfo, long currentProcessId, ProcessRegistration processRegistration)
+        private void InitializeMessageChannelIfNecessary(ClientInfo clientInfo, long otherProcessId, ProcessRegistration processRegistration)
         {
             if (!clientInfo.IsFaultedMessageChannel && clientInfo.MessageChannel == null)
             {
                 try
                 {
                     clientInfo.MessageChannel = new CircularBuffer(
-                        GetChannelName(currentProcessId));
+                        GetChannelName(otherProcessId));
                 }
                 catch (System.IO.FileNotFoundException)
                 {
